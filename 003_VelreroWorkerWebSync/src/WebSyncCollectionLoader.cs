@@ -86,7 +86,7 @@ internal sealed class WebSyncCollectionLoader
         };
     }
 
-    private static async Task<string> DownloadPageHtmlWithRetryAsync(
+    internal static async Task<string> DownloadPageHtmlWithRetryAsync(
         string pageUrl,
         int retryCount,
         int downloadTimeoutSeconds,

@@ -6,6 +6,7 @@ using Velrero.Library.WorkersCore;
 using Velrero.Worker.WebSync.Engine;
 
 namespace Velrero.Worker.WebSync;
+using Worker = Velrero.Library.WorkersCore.Worker;
 
 /// <summary>
 /// Standard Velrero WebSync worker.

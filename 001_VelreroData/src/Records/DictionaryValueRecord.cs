@@ -216,7 +216,7 @@ public sealed class DictionaryValueRecord
     /// <summary>
     /// Builds structured exception data.
     /// </summary>
-    private static string? BuildErrorData(Exception exception)
+    internal static string? BuildErrorData(Exception exception)
     {
         // Returns null when the exception carries no data entries; otherwise it gives one "key:
         // value" line per entry.

@@ -25,18 +25,6 @@ namespace Velrero.Data.Records
             PropertyNameCaseInsensitive = true
         };
 
-        /// <summary>
-        /// One entry of the parameters JSON array; Parametr is the merge key.
-        /// </summary>
-        private sealed class WorkerParameterModel
-        {
-            public string Parametr { get; set; } = string.Empty;
-            public string Title { get; set; } = string.Empty;
-            public string ValueType { get; set; } = string.Empty;
-            public string? Value { get; set; }
-            public string? Description { get; set; }
-        }
-
         private sealed class WorkerInfoQueryRow
         {
             public string? Name { get; set; }
@@ -199,7 +187,7 @@ LIMIT @limit;";
 
             var mergedParameters = mergedParametersResult.Item;
             workerInfo.Parameters = mergedParameters.ValueKind == JsonValueKind.Undefined
-                ? JsonSerializer.SerializeToElement(new List<WorkerParameterModel>())
+                ? JsonSerializer.SerializeToElement(new List<WorkerParameter>())
                 : mergedParameters;
 
             // Re-registration overwrites every column, status and progress included; parameters
@@ -573,7 +561,7 @@ LIMIT 1;";
             var existing = ParseParameters(existingJsonResult.Item);
             // Keys are trimmed and compared ignoring case, so "Port" and " port " match; among
             // stored duplicates the last one wins.
-            var existingByKey = new Dictionary<string, WorkerParameterModel>(StringComparer.OrdinalIgnoreCase);
+            var existingByKey = new Dictionary<string, WorkerParameter>(StringComparer.OrdinalIgnoreCase);
             foreach (var item in existing)
             {
                 var key = NormalizeNullable(item.Parametr);
@@ -583,7 +571,7 @@ LIMIT 1;";
                 existingByKey[key] = item;
             }
 
-            var merged = new List<WorkerParameterModel>();
+            var merged = new List<WorkerParameter>();
             foreach (var item in input)
             {
                 // Input entries with a blank key are skipped; duplicate input keys are all kept
@@ -617,19 +605,19 @@ LIMIT 1;";
         /// Blank text, a JSON null, malformed JSON or JSON that is not an array of parameter
         /// objects all give an empty list; only JsonException is caught.
         /// </summary>
-        private static List<WorkerParameterModel> ParseParameters(string? json)
+        private static List<WorkerParameter> ParseParameters(string? json)
         {
             if (string.IsNullOrWhiteSpace(json))
-                return new List<WorkerParameterModel>();
+                return new List<WorkerParameter>();
 
             try
             {
-                var parsed = JsonSerializer.Deserialize<List<WorkerParameterModel>>(json, ParameterJsonOptions);
-                return parsed ?? new List<WorkerParameterModel>();
+                var parsed = JsonSerializer.Deserialize<List<WorkerParameter>>(json, ParameterJsonOptions);
+                return parsed ?? new List<WorkerParameter>();
             }
             catch (JsonException)
             {
-                return new List<WorkerParameterModel>();
+                return new List<WorkerParameter>();
             }
         }
 
@@ -678,5 +666,17 @@ LIMIT 1;";
                 return JsonSerializer.SerializeToElement(new List<object>());
             }
         }
+    }
+
+    /// <summary>
+    /// One entry of the parameters JSON array; Parametr is the merge key.
+    /// </summary>
+    public sealed class WorkerParameter
+    {
+        public string Parametr { get; set; } = string.Empty;
+        public string Title { get; set; } = string.Empty;
+        public string ValueType { get; set; } = string.Empty;
+        public string? Value { get; set; }
+        public string? Description { get; set; }
     }
 }
