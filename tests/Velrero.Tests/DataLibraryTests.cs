@@ -55,6 +55,7 @@ public class DataLibraryTests
         Assert.True(missing.Success);
         Assert.False(missing.Item);
         Assert.Null((await ProductWebInfoRecord.Get("T-MISSING")).Item);
+        TestDatabase.Execute("DELETE FROM velrero.products WHERE artnr LIKE 'T-%'");
     }
 
     [Fact]
@@ -82,6 +83,7 @@ public class DataLibraryTests
         Assert.Equal(string.Empty, before.Url);
         Assert.Null(before.WebInfoUpdatedAt);
         Assert.Equal("http://127.0.0.1/at", (await ProductWebInfoRecord.Get("T-CUT-AT")).Item!.Url);
+        TestDatabase.Execute("DELETE FROM velrero.products WHERE artnr LIKE 'T-%'");
     }
 
     [Fact]
@@ -98,6 +100,7 @@ public class DataLibraryTests
         var b = (await ProductWebInfoRecord.Get("T-FLAG-B")).Item!;
         Assert.Equal((true, false, false), (a.IsTrending, a.IsNieuw, a.IsActies));
         Assert.Equal((null, null, null), (b.IsTrending, b.IsNieuw, b.IsActies));
+        TestDatabase.Execute("DELETE FROM velrero.products WHERE artnr LIKE 'T-%'");
     }
 
     [Fact]
@@ -154,6 +157,7 @@ public class DataLibraryTests
         var parameters = stored.Parameters.Deserialize<List<WorkerParameter>>()!;
         Assert.Equal(["keep=stored", "NEW=fresh"], parameters.Select(item => $"{item.Parametr}={item.Value}"));
         Assert.Equal("Registration test", stored.Title);
+        TestDatabase.Execute("DELETE FROM velrero.worker_info WHERE name = 'T-Register'");
     }
 
     [Fact]

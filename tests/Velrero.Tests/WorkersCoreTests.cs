@@ -10,7 +10,7 @@ using Worker = Velrero.Library.WorkersCore.Worker;
 public class WorkersCoreTests
 {
     [Fact]
-    public void Registration_loads_values_stored_in_worker_info()
+    public async Task Registration_loads_values_stored_in_worker_info()
     {
         TestDatabase.Execute(
             "INSERT INTO velrero.worker_info (name, parameters) VALUES ('T-Worker', CAST(@Json AS jsonb)) ON CONFLICT (name) DO UPDATE SET parameters = EXCLUDED.parameters",
@@ -24,14 +24,15 @@ public class WorkersCoreTests
         Worker.Registration(ConsoleMode: true, StartMode: "auto", Description: "Registered by a test.");
 
         Assert.Equal(["RETRY_DELAY_SECONDS=7", "UPDATE_IMAGES=true"], Worker.Parameters.Select(item => $"{item.Parametr}={item.Value}"));
-        var stored = WorkerInfoRecord.Get("T-Worker").GetAwaiter().GetResult().Item!;
+        var stored = (await WorkerInfoRecord.Get("T-Worker")).Item!;
         Assert.Equal("Registered by a test.", stored.Description);
         Assert.Equal("Founder", stored.WorkType);
         Assert.Contains("localhost", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "config.cfg")));
+        TestDatabase.Execute("DELETE FROM velrero.worker_info WHERE name = 'T-Worker'");
     }
 
     [Fact]
-    public void Status_and_progress_are_written_by_UpdateStatus()
+    public async Task Status_and_progress_are_written_by_UpdateStatus()
     {
         TestDatabase.Init();
         Worker.Name = "T-Status";
@@ -41,10 +42,11 @@ public class WorkersCoreTests
 
         Worker.UpdateStatus();
 
-        var stored = WorkerInfoRecord.Get("T-Status").GetAwaiter().GetResult().Item!;
+        var stored = (await WorkerInfoRecord.Get("T-Status")).Item!;
         Assert.Equal(("Paused", "Processing links", "33", "1/3 (33%)"), (stored.Status, stored.Activity, stored.Progress, stored.ProgressInfo));
         Worker.UpdateProgress(0, 0);
         Assert.Equal("0/0 (0%)", Worker.ProgressInfo);
+        TestDatabase.Execute("DELETE FROM velrero.worker_info WHERE name = 'T-Status'");
     }
 
     [Fact]
