@@ -9,6 +9,8 @@ public static class Config
 {
 	private static readonly string _filePath;
 	private static readonly Dictionary<string, string> _values;
+	// Guards _values and the file, so threads that read or set values at once take turns.
+	private static readonly object _sync = new();
 
 	/// <summary>
 	/// Runs once, on first use, so the file is read a single time.
@@ -30,15 +32,18 @@ public static class Config
 		string defaultValue = ""
 	)
 	{
-		if (_values.TryGetValue(key, out var value))
+		lock (_sync)
 		{
-			return value;
+			if (_values.TryGetValue(key, out var value))
+			{
+				return value;
+			}
+
+			// A missing key is stored with its default and the file is rewritten at once.
+			SetValue(key, defaultValue);
+
+			return defaultValue;
 		}
-
-		// A missing key is stored with its default and the file is rewritten at once.
-		SetValue(key, defaultValue);
-
-		return defaultValue;
 	}
 
 	/// <summary>
@@ -49,10 +54,13 @@ public static class Config
 		out string value
 	)
 	{
-		if (_values.TryGetValue(key, out var found))
+		lock (_sync)
 		{
-			value = found;
-			return true;
+			if (_values.TryGetValue(key, out var found))
+			{
+				value = found;
+				return true;
+			}
 		}
 
 		value = string.Empty;
@@ -150,9 +158,12 @@ public static class Config
 		string value
 	)
 	{
-		_values[key] = value;
+		lock (_sync)
+		{
+			_values[key] = value;
 
-		Save();
+			Save();
+		}
 	}
 
 	public static void SetValue(

@@ -130,7 +130,7 @@ internal sealed class WebSyncCollectionLoader
                 await waitIfPaused(cancellationToken).ConfigureAwait(false);
                 await Task.Delay(TimeSpan.FromSeconds(retryDelaySeconds), cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception downloadException)
+            catch (Exception downloadException) when (downloadException is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 string message = $"Collection page download failed for {pageUrl} after {attempts} attempts.";
                 throw new WebSyncOperationException(collectionOperation, message, downloadException);

@@ -99,7 +99,7 @@ internal sealed class WebSyncImageSynchronizer
         cancellationToken.ThrowIfCancellationRequested();
         await waitIfPaused(cancellationToken).ConfigureAwait(false);
         // Cleanup runs after all downloads, so a download exception ends the method before any
-        // file is deleted or metadata is replaced.
+        // stale file is cleaned up or metadata is replaced.
         CleanupStaleFiles(targetRootPath, SourceSize, normalizedArticleNumber, expectedSourceFiles);
         CleanupStaleFiles(targetRootPath, ThumbnailSize, normalizedArticleNumber, expectedThumbnailFiles);
 
@@ -154,13 +154,23 @@ internal sealed class WebSyncImageSynchronizer
         if (thumbnailChanged || !File.Exists(sourceFilePath))
         {
             await waitIfPaused(cancellationToken).ConfigureAwait(false);
-            await EnsureImageFileAsync(
-                    template.SourceUrl,
-                    sourceFilePath,
-                    runReport,
-                    waitIfPaused,
-                    cancellationToken)
-                .ConfigureAwait(false);
+            try
+            {
+                await EnsureImageFileAsync(
+                        template.SourceUrl,
+                        sourceFilePath,
+                        runReport,
+                        waitIfPaused,
+                        cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch
+            {
+                // Without its thumbnail the pair counts as changed, so the next run checks the
+                // source again instead of keeping a stale or cut-off one.
+                File.Delete(thumbnailFilePath);
+                throw;
+            }
         }
     }
 

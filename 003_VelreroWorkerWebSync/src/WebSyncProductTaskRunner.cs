@@ -82,10 +82,11 @@ internal sealed class WebSyncProductTaskRunner
                 await waitIfPaused(cancellationToken).ConfigureAwait(false);
                 await Task.Delay(TimeSpan.FromSeconds(retryDelaySeconds), cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 // Download and upsert failures carry their operation name; any other exception is
-                // reported under the general task operation.
+                // reported under the general task operation. The caller's cancellation is not a
+                // failure and goes on to the caller.
                 var operationException = exception as WebSyncOperationException;
                 var operation = operationException?.Operation ?? OperationProductTaskExecution;
                 var message = $"Task failed for {productUrl} after {attempts} attempts. Details={exception.Message}";

@@ -309,6 +309,12 @@ internal sealed class WebSyncWindowsService : ServiceBase
                 : OperationCycleExecution;
             _runReport.RegisterException(operation, ex, "Cycle execution failed.");
             Worker.LogError("Cycle execution failed.", ex, operation);
+
+            if (!_isConsoleMode)
+            {
+                // A failed cycle ends the service as a completed one does.
+                _ = Task.Run(() => Stop());
+            }
         }
     }
 

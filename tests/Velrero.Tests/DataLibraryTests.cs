@@ -51,6 +51,12 @@ public class DataLibraryTests
         flags = TestDatabase.Query<(bool Bk, bool Dpd)>("SELECT bk, dpd FROM velrero.products WHERE artnr = 'T-UP1'").Single();
         Assert.Equal((false, true), flags);
 
+        // The stored text is trimmed, and so is the text that the flags are read from.
+        record.Notification = "  Thuisbezorgd voor 3,95";
+        Assert.True((await record.Upsert()).Item);
+        flags = TestDatabase.Query<(bool Bk, bool Dpd)>("SELECT bk, dpd FROM velrero.products WHERE artnr = 'T-UP1'").Single();
+        Assert.Equal((true, false), flags);
+
         var missing = await new ProductWebInfoRecord { Artnr = "T-MISSING" }.Update();
         Assert.True(missing.Success);
         Assert.False(missing.Item);

@@ -30,6 +30,11 @@ public class WebSyncTests
 
         await Assert.ThrowsAsync<WebSyncOperationException>(() =>
             loader.DownloadProductLinksAsync(Kaars, 0, 5, 0, report, ShopServer.NoPause, default));
+
+        // A stop during the last attempt is a cancellation, not a download failure.
+        using var stopping = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            loader.DownloadProductLinksAsync(ShopServer.PagesUrl + "/sitemap.xml", 0, 5, 0, report, StopOnPauseCheck(stopping), stopping.Token));
     }
 
     [Fact]
@@ -109,6 +114,12 @@ public class WebSyncTests
         Assert.Equal((false, true, false), (vaas.CanOrder, vaas.OnlineOnly, vaas.IsTrending));
         // The page without an article number is downloaded but not stored.
         Assert.Contains("PagesDownloaded=3, PagesUpdated=2", report.BuildSummaryReport(TimeSpan.Zero, 0));
+
+        // A stop during the last attempt reaches the caller and is no task failure.
+        using var stopping = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            runner.ExecuteWithRetryAsync(Kaars, "", false, snapshot, 0, 5, 0, report, StopOnPauseCheck(stopping), stopping.Token));
+        Assert.Contains("Failures=0", report.BuildSummaryReport(TimeSpan.Zero, 0));
     }
 
     [Fact]
@@ -160,4 +171,13 @@ public class WebSyncTests
         Assert.Equal([1, 3], TestDatabase.Query<int>("SELECT image_no FROM velrero.product_web_images WHERE artnr = '001234' ORDER BY image_no"));
         Directory.Delete(root, true);
     }
+
+    /// <summary>
+    /// A pause check that stops the run, as a service stop arriving mid-download does.
+    /// </summary>
+    private static Func<CancellationToken, ValueTask> StopOnPauseCheck(CancellationTokenSource stopping) => _ =>
+    {
+        stopping.Cancel();
+        return ValueTask.CompletedTask;
+    };
 }

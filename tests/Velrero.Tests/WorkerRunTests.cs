@@ -50,19 +50,7 @@ public class WorkerRunTests
     {
         var images = PrepareRun(retryDelaySeconds: 3);
         var output = new StringBuilder();
-        // The program runs from its own build folder, in the configuration of this one.
-        var build = Path.GetRelativePath(Path.Combine(ShopServer.RepositoryRoot, "tests", "Velrero.Tests"), AppContext.BaseDirectory);
-        var program = Path.Combine(ShopServer.RepositoryRoot, "003_VelreroWorkerWebSync", build, "Velrero.Worker.WebSync.dll");
-        var start = new ProcessStartInfo("dotnet", [program, "--service"])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        };
-        using var worker = Process.Start(start)!;
-        worker.OutputDataReceived += (_, args) => { lock (output) output.AppendLine(args.Data); };
-        worker.ErrorDataReceived += (_, args) => { lock (output) output.AppendLine(args.Data); };
-        worker.BeginOutputReadLine();
-        worker.BeginErrorReadLine();
+        using var worker = StartService(output);
 
         // The recheck of the vanished product waits between attempts, long enough to pause in.
         await WaitForOutput(output, "Stale links recheck started");
@@ -83,17 +71,51 @@ public class WorkerRunTests
         Directory.Delete(images, true);
     }
 
+    [Fact]
+    public void Service_mode_stops_itself_after_a_failed_cycle()
+    {
+        var images = PrepareRun(retryDelaySeconds: 0, sitemapPath: "/missing.xml");
+        var output = new StringBuilder();
+        using var worker = StartService(output);
+
+        var exited = worker.WaitForExit(TimeSpan.FromSeconds(60));
+        if (!exited) worker.Kill();
+        Assert.True(exited, output.ToString());
+        Assert.Contains("Failures in SitemapDownload: 1", output.ToString());
+        Directory.Delete(images, true);
+    }
+
+    /// <summary>
+    /// The program runs from its own build folder, in the configuration of this one.
+    /// </summary>
+    private static Process StartService(StringBuilder output)
+    {
+        var build = Path.GetRelativePath(Path.Combine(ShopServer.RepositoryRoot, "tests", "Velrero.Tests"), AppContext.BaseDirectory);
+        var program = Path.Combine(ShopServer.RepositoryRoot, "003_VelreroWorkerWebSync", build, "Velrero.Worker.WebSync.dll");
+        var start = new ProcessStartInfo("dotnet", [program, "--service"])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        var worker = Process.Start(start)!;
+        worker.OutputDataReceived += (_, args) => { lock (output) output.AppendLine(args.Data); };
+        worker.ErrorDataReceived += (_, args) => { lock (output) output.AppendLine(args.Data); };
+        worker.BeginOutputReadLine();
+        worker.BeginErrorReadLine();
+        return worker;
+    }
+
     /// <summary>
     /// Points the worker at the stand-in shop and a new image folder, and leaves a product in the
     /// table whose page is gone from the site.
     /// </summary>
-    private static string PrepareRun(int retryDelaySeconds)
+    private static string PrepareRun(int retryDelaySeconds, string sitemapPath = "/sitemap.xml")
     {
         ShopServer.EnsureStarted();
         var images = ShopServer.CreateTempFolder();
         var parameters = new Dictionary<string, string>
         {
-            ["SITEMAP_URL"] = ShopServer.PagesUrl + "/sitemap.xml",
+            ["SITEMAP_URL"] = ShopServer.PagesUrl + sitemapPath,
             ["TRENDING_URL"] = ShopServer.PagesUrl + "/trending",
             ["NIEUW_URL"] = ShopServer.PagesUrl + "/nieuw",
             ["ACTIES_URL"] = ShopServer.PagesUrl + "/acties",

@@ -14,7 +14,7 @@ public class WorkersCoreTests
     {
         TestDatabase.Execute(
             "INSERT INTO velrero.worker_info (name, parameters) VALUES ('T-Worker', CAST(@Json AS jsonb)) ON CONFLICT (name) DO UPDATE SET parameters = EXCLUDED.parameters",
-            new { Json = """[{"Parametr":"RETRY_DELAY_SECONDS","Value":"7"}]""" });
+            new { Json = """[{"Parametr":"RETRY_DELAY_SECONDS","Value":"7"},{"Parametr":"UPDATE_IMAGES","Value":false}]""" });
         Worker.Name = "T-Worker";
         Worker.Title = "Worker test";
         Worker.Parameters.Clear();
@@ -23,7 +23,7 @@ public class WorkersCoreTests
 
         Worker.Registration(ConsoleMode: true, StartMode: "auto", Description: "Registered by a test.");
 
-        Assert.Equal(["RETRY_DELAY_SECONDS=7", "UPDATE_IMAGES=true"], Worker.Parameters.Select(item => $"{item.Parametr}={item.Value}"));
+        Assert.Equal(["RETRY_DELAY_SECONDS=7", "UPDATE_IMAGES=false"], Worker.Parameters.Select(item => $"{item.Parametr}={item.Value}"));
         var stored = (await WorkerInfoRecord.Get("T-Worker")).Item!;
         Assert.Equal("Registered by a test.", stored.Description);
         Assert.Equal("Founder", stored.WorkType);
@@ -89,5 +89,9 @@ public class WorkersCoreTests
         Assert.Contains("TEST_INT=7", lines);
         Assert.Contains("TEST_MISSING=fallback", lines);
         Assert.DoesNotContain(lines, line => line.Contains("orphan") || line.Contains("without separator"));
+
+        // Threads that add keys at once each get their default, and every key reaches the file.
+        Parallel.For(0, 50, i => Assert.Equal($"v{i}", Config.GetStringValue($"TEST_PARALLEL_{i}", $"v{i}")));
+        Assert.Equal(50, File.ReadAllLines(file).Count(line => line.StartsWith("TEST_PARALLEL_")));
     }
 }

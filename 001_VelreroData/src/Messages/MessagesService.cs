@@ -48,6 +48,14 @@ public sealed class MessagesService : IAsyncDisposable
             if (IsRunning)
                 return;
 
+            // What a faulted loop or a failed start left behind is released before it is replaced.
+            if (_listenerConnection is not null)
+            {
+                _listenerConnection.Notification -= ListenerConnection_Notification;
+                await _listenerConnection.DisposeAsync().ConfigureAwait(false);
+            }
+
+            _cts?.Dispose();
             _cts = new CancellationTokenSource();
             _listenerConnection = DB.OpenNpgsqlConnection();
             _listenerConnection.Notification += ListenerConnection_Notification;

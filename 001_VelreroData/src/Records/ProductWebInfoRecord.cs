@@ -47,11 +47,11 @@ public sealed class ProductWebInfoRecord
     public bool? IsActies { get; set; }
 
     /// <summary>
-    /// BK is computed from the untrimmed Notification, but writes store the trimmed text. A leading
-    /// space, as in " Thuisbezorgd voor", gives false. BK has no setter, so the bk column that Get
+    /// BK is computed from the Notification with leading white space dropped, as writes store the
+    /// trimmed text, so " Thuisbezorgd voor" gives true. BK has no setter, so the bk column that Get
     /// reads is not kept; the value is always derived again from Notification.
     /// </summary>
-    public bool BK => Notification.StartsWith("Thuisbezorgd voor", StringComparison.OrdinalIgnoreCase);
+    public bool BK => Notification.TrimStart().StartsWith("Thuisbezorgd voor", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// DPD is always the opposite of BK, so every Update or Upsert stores exactly one of bk and dpd

@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using static Velrero.Data.Database.DB;
@@ -24,6 +26,9 @@ namespace Velrero.Data.Records
         {
             PropertyNameCaseInsensitive = true
         };
+
+        private static readonly object StatusWriteLock = new();
+        private static Task _lastStatusWrite = Task.CompletedTask;
 
         private sealed class WorkerInfoQueryRow
         {
@@ -297,17 +302,30 @@ SET
     progress_info = EXCLUDED.progress_info
 RETURNING TRUE;";
 
-            return DB.QuerySingleAsync<bool>(
-                sql,
-                new
-                {
-                    Name = Normalize(workerName),
-                    Status = Normalize(status),
-                    Activity = Normalize(activity),
-                    Progress = Normalize(progress),
-                    ProgressInfo = Normalize(progressInfo)
-                },
-                ct: ct);
+            // Status writes run one after another in call order, so a helper whose task is not
+            // awaited never lands after a later status.
+            lock (StatusWriteLock)
+            {
+                var write = WriteAfterAsync(_lastStatusWrite);
+                _lastStatusWrite = write;
+                return write;
+            }
+
+            async Task<SingleResult<bool>> WriteAfterAsync(Task previous)
+            {
+                await Task.WhenAny(previous).ConfigureAwait(false);
+                return await DB.QuerySingleAsync<bool>(
+                    sql,
+                    new
+                    {
+                        Name = Normalize(workerName),
+                        Status = Normalize(status),
+                        Activity = Normalize(activity),
+                        Progress = Normalize(progress),
+                        ProgressInfo = Normalize(progressInfo)
+                    },
+                    ct: ct).ConfigureAwait(false);
+            }
         }
 
         public static void UpdateActivity(string workerName, string activity, string progress, string progressInfo)
@@ -676,7 +694,22 @@ LIMIT 1;";
         public string Parametr { get; set; } = string.Empty;
         public string Title { get; set; } = string.Empty;
         public string ValueType { get; set; } = string.Empty;
+        [JsonConverter(typeof(ValueTextConverter))]
         public string? Value { get; set; }
         public string? Description { get; set; }
+
+        /// <summary>
+        /// A value stored as a JSON number or boolean is read as its text, e.g. 7 gives "7".
+        /// </summary>
+        private sealed class ValueTextConverter : JsonConverter<string>
+        {
+            public override string? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
+                reader.TokenType is JsonTokenType.Number or JsonTokenType.True or JsonTokenType.False
+                    ? Encoding.UTF8.GetString(reader.ValueSpan)
+                    : reader.GetString();
+
+            public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options) =>
+                writer.WriteStringValue(value);
+        }
     }
 }
