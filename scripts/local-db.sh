@@ -32,7 +32,7 @@ if [ -z "$(as_postgres -c "SELECT 1 FROM pg_database WHERE datname = 'velrero'")
 fi
 
 shopt -s nullglob
-for file in 001_VelreroData/sql/velrero.sql stubs/*.sql; do
+for file in Velrero.Data/sql/velrero.sql stubs/*.sql; do
   PGPASSWORD=velrero PGOPTIONS="-c client_min_messages=warning" psql -h 127.0.0.1 -p 5432 -U velrero -d velrero -v ON_ERROR_STOP=1 -q -f "$file" </dev/null
 done
 echo "PostgreSQL ready on 127.0.0.1:5432, database velrero."

@@ -10,7 +10,7 @@ bash scripts/local-db.sh
 PGPASSWORD=velrero psql -h 127.0.0.1 -p 5432 -U velrero -d velrero -v ON_ERROR_STOP=1 -q -f stubs/shop/worker-settings.sql </dev/null
 
 dotnet build stubs/ShopSite/ShopSite.csproj -nologo -v q
-dotnet build 003_VelreroWorkerWebSync/Velrero.Worker.WebSync.csproj -nologo -v q
+dotnet build Velrero.Worker.WebSync/Velrero.Worker.WebSync.csproj -nologo -v q
 
 dotnet stubs/ShopSite/bin/Debug/net10.0/ShopSite.dll stubs/shop 5180 5181 &
 shop=$!
@@ -20,4 +20,4 @@ for _ in $(seq 1 30); do
   sleep 1
 done
 
-003_VelreroWorkerWebSync/bin/Debug/net10.0/Velrero.Worker.WebSync "$mode"
+Velrero.Worker.WebSync/bin/Debug/net10.0/Velrero.Worker.WebSync "$mode"

@@ -91,7 +91,7 @@ public class WorkerRunTests
     private static Process StartService(StringBuilder output)
     {
         var build = Path.GetRelativePath(Path.Combine(ShopServer.RepositoryRoot, "tests", "Velrero.Tests"), AppContext.BaseDirectory);
-        var program = Path.Combine(ShopServer.RepositoryRoot, "003_VelreroWorkerWebSync", build, "Velrero.Worker.WebSync.dll");
+        var program = Path.Combine(ShopServer.RepositoryRoot, "Velrero.Worker.WebSync", build, "Velrero.Worker.WebSync.dll");
         var start = new ProcessStartInfo("dotnet", [program, "--service"])
         {
             RedirectStandardOutput = true,
