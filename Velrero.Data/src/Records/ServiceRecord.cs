@@ -155,7 +155,7 @@ public sealed class ServiceRecord
 
     public static Task<DB.Result<ServiceRecord>> GetAll(int limit, CancellationToken ct = default)
     {
-        return GetAll(limit, (string?)null, null, ct);
+        return GetAll(limit, null, null, ct);
     }
 
     public static Task<DB.Result<ServiceRecord>> GetAll(
