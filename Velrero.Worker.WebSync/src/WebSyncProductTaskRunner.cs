@@ -269,8 +269,8 @@ internal sealed class WebSyncProductTaskRunner
         if (string.IsNullOrWhiteSpace(articleNumber)) return null;
 
         // The page heading wins over the JSON name for the title.
-        var fallbackTitle = NormalizeText(document.QuerySelector("div.product__header h1")?.TextContent);
-        var title = FirstNotEmpty(fallbackTitle, catalogData?.Title);
+        var headingTitle = NormalizeText(document.QuerySelector("div.product__header h1")?.TextContent);
+        var title = FirstNotEmpty(headingTitle, catalogData?.Title);
         if (string.IsNullOrWhiteSpace(title)) return null;
 
         var categoryNames = catalogData?.CategoryNames ?? new List<string>();

@@ -12,7 +12,7 @@ internal sealed class WebSyncRunReport
     private readonly List<RegisteredException> _exceptions = new();
     // Keyed by table and column; each set keeps the first spelling of a value, ignoring case.
     private readonly Dictionary<(string TableName, string ColumnName), HashSet<string>> _dictionaryValues = new();
-    private int _sitemapLinksCount;
+    private int _linksCount;
     private int _pagesDownloaded;
     private int _pagesUpdated;
     private int _imagesFound;
@@ -20,7 +20,7 @@ internal sealed class WebSyncRunReport
     private int _imagesUpdated;
     private int _processedTasks;
 
-    public void SetSitemapLinksCount(int count) => Interlocked.Exchange(ref _sitemapLinksCount, count);
+    public void SetLinksCount(int count) => Interlocked.Exchange(ref _linksCount, count);
 
     public void IncrementPageDownloaded() => Interlocked.Increment(ref _pagesDownloaded);
 
@@ -125,7 +125,7 @@ internal sealed class WebSyncRunReport
         return
         [
             $"Duration={runDuration:hh\\:mm\\:ss}",
-            $"Links={Volatile.Read(ref _sitemapLinksCount)}",
+            $"Links={Volatile.Read(ref _linksCount)}",
             $"PagesDownloaded={Volatile.Read(ref _pagesDownloaded)}",
             $"PagesUpdated={Volatile.Read(ref _pagesUpdated)}",
             $"ImagesFound={Volatile.Read(ref _imagesFound)}",

@@ -364,7 +364,7 @@ internal sealed class WebSyncWindowsService : ServiceBase
         // Collection pages can list products that the sitemap does not. Merging the two lists
         // means those products are processed in the same pass.
         var allProductLinks = MergeProductLinks(productLinks, collectionImportData.ProductUrls);
-        _runReport.SetSitemapLinksCount(allProductLinks.Count);
+        _runReport.SetLinksCount(allProductLinks.Count);
 
         await WaitIfPausedAsync(cancellationToken).ConfigureAwait(false);
 
