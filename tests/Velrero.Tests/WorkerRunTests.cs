@@ -61,7 +61,7 @@ public class WorkerRunTests
         Assert.Equal("Paused", (await WorkerInfoRecord.Get(WorkerName)).Item!.Status);
 
         Signal("CONT", worker.Id);
-        Assert.True(worker.WaitForExit(TimeSpan.FromSeconds(60)), output.ToString());
+        Assert.True(worker.WaitForExit(TimeSpan.FromSeconds(60)), Text(output));
         worker.WaitForExit();
         Assert.Equal(0, worker.ExitCode);
         Assert.Contains("Worker resumed.", output.ToString());
@@ -80,7 +80,8 @@ public class WorkerRunTests
 
         var exited = worker.WaitForExit(TimeSpan.FromSeconds(60));
         if (!exited) worker.Kill();
-        Assert.True(exited, output.ToString());
+        Assert.True(exited, Text(output));
+        worker.WaitForExit();
         Assert.Contains("Failures in SitemapDownload: 1", output.ToString());
         Directory.Delete(images, true);
     }
@@ -146,11 +147,16 @@ public class WorkerRunTests
             await Task.Delay(100);
         }
 
-        Assert.True(Contains(output, text), $"No \"{text}\" in:\n{output}");
+        Assert.True(Contains(output, text), $"No \"{text}\" in:\n{Text(output)}");
     }
 
-    private static bool Contains(StringBuilder output, string text)
+    private static bool Contains(StringBuilder output, string text) => Text(output).Contains(text);
+
+    /// <summary>
+    /// The output handlers append on other threads, so the text is read under the same lock.
+    /// </summary>
+    private static string Text(StringBuilder output)
     {
-        lock (output) return output.ToString().Contains(text);
+        lock (output) return output.ToString();
     }
 }
